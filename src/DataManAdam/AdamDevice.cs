@@ -190,9 +190,9 @@ namespace DataManAdam
                                 DeviceEventArgs deva = new DeviceEventArgs();
                                 deva.Command = (uint)ADAM_COMMAND.ALARM_TRIGGER;
                                 deva.Data = i + 1;//channelid
-                                // Raised without a null check; a device with no subscriber throws
-                                // here and ends the thread.
-                                _Event(connectionID, deva);
+                                // Skipped once DataMan.Disconnect has detached the handlers, which
+                                // it does before it stops this thread.
+                                _Event?.Invoke(connectionID, deva);
                             }
                         }
                     }
@@ -207,7 +207,7 @@ namespace DataManAdam
                     // Alarm Out Connection Fail
                     DeviceEventArgs deva2 = new DeviceEventArgs();
                     deva2.Command = (uint)ADAM_COMMAND.DEVICE_DISCONNECT;
-                    _Event(connectionID, deva2);
+                    _Event?.Invoke(connectionID, deva2);
                     StartTimer();
                     return;
                 }
@@ -227,7 +227,7 @@ namespace DataManAdam
                             an.Channel = i + 1;
                             an.Action = aOutStatus[i];
                             deva.Data = an;
-                            _Event(connectionID, deva);
+                            _Event?.Invoke(connectionID, deva);
 
                             adamInfo.alarmOutStatus[i] = aOutStatus[i];
                         }

@@ -3,8 +3,8 @@ using System;
 namespace DataManAdam.EventArgs
 {
     /// <summary>
-    /// Command holds an ADAM_COMMAND value; Data's type depends on it: channel int, AdamInfo or
-    /// AlarmOutControl.
+    /// Command holds an ADAM_COMMAND value; Data's type depends on it: ADAM_RES_CODE, channel
+    /// int, AdamInfo or AlarmOutControl.
     /// </summary>
     public class DeviceEventArgs : System.EventArgs
     {
