@@ -20,6 +20,7 @@ namespace DataManAdam
             { "ADAM-6066", new int[] { 6, 6 } },
         };
 
+        #region CONNECT
         /// <summary>
         /// Answers DEVICE_CONNECT with an ADAM_RES_CODE. The Modbus/TCP port has no login, so
         /// userID and password are only kept.
@@ -76,6 +77,7 @@ namespace DataManAdam
             }
             return ADAM_RES_CODE.NOERR;
         }
+        #endregion
 
         #region TIMER EVENT METHOD
         /// <summary>
