@@ -102,12 +102,13 @@ namespace DataManAdam
         /// <param name="e"></param>
         public void OnEvent(int serverGroupID, DeviceEventArgs e)
         {
-            // Read twice without a local copy; an unsubscribe between the check and the call could
-            // pass null on.
-            if (_Event == null)
+            // Copy to a local so an unsubscribe on another thread between the check and the call
+            // cannot pass null on.
+            DeviceEventSink handler = _Event;
+            if (handler == null)
                 return;
 
-            BeginFireDeviceEvent(_Event, serverGroupID, e);
+            BeginFireDeviceEvent(handler, serverGroupID, e);
         }
 
         /// <summary>
@@ -117,10 +118,11 @@ namespace DataManAdam
         /// <param name="e"></param>
         public void OnResponse(int serverGroupID, DeviceEventArgs e)
         {
-            if (_Response == null)
+            DeviceEventSink handler = _Response;
+            if (handler == null)
                 return;
 
-            BeginFireDeviceEvent(_Response, serverGroupID, e);
+            BeginFireDeviceEvent(handler, serverGroupID, e);
         }
 
         /// <summary>

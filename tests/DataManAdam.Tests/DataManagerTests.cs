@@ -168,7 +168,23 @@ namespace DataManAdam.Tests
         {
             using (Host host = new Host(51))
             {
+                // A device with no Event subscriber goes on polling through an open input, and
+                // still hands a lost link to the reconnect timer.
+                AdamDevice alone = new AdamDevice(52);
+                alone.Response += delegate { };
+                alone.Connect("ADAM-6050", "127.0.0.1", host.Module.Port, "user", "password", 0);
+                host.Module.SetInput(4, false);
+                alone.GetObject();
+                Thread.Sleep(600);
                 host.Module.Stop();
+                Stopwatch watch = Stopwatch.StartNew();
+                while (alone.connectTimer == null && watch.ElapsedMilliseconds < 12000)
+                {
+                    Thread.Sleep(20);
+                }
+                Assert.NotNull(alone.connectTimer);
+                alone.Dispose();
+
                 Assert.Equal(ADAM_RES_CODE.ERR_NETWORK, host.Connect("ADAM-6050", 1));
                 host.Module.Start();
                 Assert.NotNull(Next(host.Events, ADAM_COMMAND.DEVICE_CONNECT, ADAM_RES_CODE.NOERR));
