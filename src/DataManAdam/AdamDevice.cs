@@ -22,7 +22,6 @@ namespace DataManAdam
         {
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -35,7 +34,6 @@ namespace DataManAdam
             }
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -55,7 +53,6 @@ namespace DataManAdam
         {
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -68,7 +65,6 @@ namespace DataManAdam
             }
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 

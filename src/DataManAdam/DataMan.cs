@@ -21,7 +21,6 @@ namespace DataManAdam
         {
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -34,7 +33,6 @@ namespace DataManAdam
             }
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -54,7 +52,6 @@ namespace DataManAdam
         {
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -67,7 +64,6 @@ namespace DataManAdam
             }
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 

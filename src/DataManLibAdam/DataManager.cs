@@ -26,7 +26,6 @@ namespace DataManLibAdam
             // read and the swap, so no concurrent add is lost.
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -43,7 +42,6 @@ namespace DataManLibAdam
             // the list unchanged.
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -62,7 +60,6 @@ namespace DataManLibAdam
         {
             add
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
@@ -75,7 +72,6 @@ namespace DataManLibAdam
             }
             remove
             {
-                // void next value
                 DeviceEventSink next;
                 DeviceEventSink comparand;
 
