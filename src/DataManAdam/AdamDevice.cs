@@ -200,7 +200,7 @@ namespace DataManAdam
                     // A failed input read counts as a lost link: the loop stops, the host is told,
                     // and the reconnect timer takes over.
                     bConnectionSensorThread = false;
-                    // Alarm Out Connection Fail
+                    // Alarm In Connection Fail
                     DeviceEventArgs deva2 = new DeviceEventArgs();
                     deva2.Command = (uint)ADAM_COMMAND.DEVICE_DISCONNECT;
                     _Event?.Invoke(connectionID, deva2);
@@ -282,11 +282,11 @@ namespace DataManAdam
 
 
             // Channel 1 maps to coil 17, channel 4 to coil 20.
-            int ain_start = 17 + alarmOutControl.Channel - 1;
+            int aout_coil = 17 + alarmOutControl.Channel - 1;
             lock (deviceSocket)
             {
                 // A false return from the write is reported as a network error.
-                if (deviceSocket.Modbus().ForceSingleCoil(ain_start, alarmOutControl.Action))
+                if (deviceSocket.Modbus().ForceSingleCoil(aout_coil, alarmOutControl.Action))
                 {
                     alarmOutControl.ResCode = ADAM_RES_CODE.NOERR;
                 }
