@@ -126,8 +126,7 @@ namespace DataManAdam
         public void StartThread()
         {
             bConnectionSensorThread = true;
-            ThreadStart connectionSensorThreadDel = new ThreadStart(this.Thread_ConnectionSensorChecker);
-            this.connectionSensorThread = new Thread(connectionSensorThreadDel);
+            this.connectionSensorThread = new Thread(this.Thread_ConnectionSensorChecker);
             this.connectionSensorThread.Name = "SensorChecker";
             this.connectionSensorThread.Start();
 

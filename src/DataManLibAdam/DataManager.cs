@@ -1,5 +1,3 @@
-using System.Runtime.Remoting;
-using System.Runtime.ConstrainedExecution;
 using DataManAdam;
 using DataManAdam.EventArgs;
 
