@@ -12,7 +12,8 @@ using Xunit;
 namespace DataManAdam.Tests
 {
     /// <summary>
-    /// One test a job, each through DataManager with its own connection ID and module stand-in.
+    /// Each test covers one thing a host asks or hears through DataManager, with its own
+    /// connection ID and module stand-in.
     /// </summary>
     public class DataManagerTests
     {
